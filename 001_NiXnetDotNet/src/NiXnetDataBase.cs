@@ -12,6 +12,14 @@ namespace NiXnetDotNet
         /// </summary>
         UInt32 m_handle;
 
+        /// <summary>
+        /// Opens the database (nxdbOpenDatabase): ":memory:" or a file path.
+        /// </summary>
+        public NiXnetDataBase(String _database)
+        {
+            NiXnet.CheckStatus(Module1.nxdbOpenDatabase(_database, out m_handle));
+        }
+
         #region Properties
 
         /// <value>Returns an array of NiXnetCluster objects. | Read-only</value>

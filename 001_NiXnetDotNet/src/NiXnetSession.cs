@@ -12,6 +12,14 @@ namespace NiXnetDotNet
         /// </summary>
         UInt32 m_handle;
 
+        /// <summary>
+        /// Creates the session (nxCreateSession); the list items are joined with commas.
+        /// </summary>
+        public NiXnetSession(String _database, String _cluster, String[] _list, String _interface, NiXnetMode _mode)
+        {
+            NiXnet.CheckStatus(Module1.nxCreateSession(_database, _cluster, String.Join(",", _list), _interface, (UInt32)_mode, out m_handle));
+        }
+
         #region Methods
 
         #region StartStop
@@ -45,8 +53,7 @@ namespace NiXnetDotNet
         /// <returns>UInt32</returns>
         public UInt32 NumberOfFramesOrSignals
         {
-            // Shares its property id with FramesOrSignals, which reads the same value as a string.
-            get { return NiXnet.GetValue<UInt32>(m_handle, 0x04100003u); }
+            get { return NiXnet.GetValue<UInt32>(m_handle, 0x00100005u); }
         }
 
         /// <summary>
@@ -123,7 +130,7 @@ namespace NiXnetDotNet
         {
             // One slot for each item in the session's frame or signal list, read again on every
             // call.
-            Tuple<Double, DateTime>[] returnTuple = new Tuple<double, DateTime>[NiXnet.GetValue<UInt32>(m_handle, 0x04100003u)];
+            Tuple<Double, DateTime>[] returnTuple = new Tuple<double, DateTime>[NiXnet.GetValue<UInt32>(m_handle, 0x00100005u)];
             // Unmanaged buffers, freed in the finally block whether the read succeeds or throws.
             Double* signalValues   = (Double*)Module1.qq((UInt32)returnTuple.Length * sizeof(Double));
             UInt64* timestamps     = (UInt64*)Module1.qq((UInt32)returnTuple.Length * sizeof(UInt64));
@@ -196,6 +203,44 @@ namespace NiXnetDotNet
             {
                 Module1.qo(buffer);
             }
+        }
+
+        #endregion
+
+        #region ReadFrame
+
+        /// <summary>
+        /// Reads raw frame bytes into _buffer; _info[0] gets the number of bytes returned. The
+        /// driver's status is returned rather than thrown, since a timeout is normal here.
+        /// </summary>
+        public unsafe Int32 ReadFrame(Byte[] _buffer, UInt32[] _info, Double _timeout)
+        {
+            Byte* buffer = (Byte*)Module1.qq((UInt32)_buffer.Length);
+            try
+            {
+                UInt32 bytesReturned;
+                Int32 status = Module1.nxReadFrame(m_handle, buffer, (UInt32)_buffer.Length, _timeout, out bytesReturned);
+                for (int i = 0; i < bytesReturned; i++)
+                    _buffer[i] = buffer[i];
+                _info[0] = bytesReturned;
+                return status;
+            }
+            finally
+            {
+                Module1.qo(buffer);
+            }
+        }
+
+        #endregion
+
+        #region Wait
+
+        /// <summary>
+        /// Waits for a condition (<see cref="NiXnetCondition" />); returns the driver's status.
+        /// </summary>
+        public Int32 Wait(UInt32 _condition, UInt32 _paramIn, Double _timeout, UInt32[] _paramOut)
+        {
+            return Module1.nxWait(m_handle, _condition, _paramIn, _timeout, out _paramOut[0]);
         }
 
         #endregion

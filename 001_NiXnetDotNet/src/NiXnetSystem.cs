@@ -13,6 +13,14 @@ namespace NiXnetDotNet
         /// </summary>
         UInt32 m_session;
 
+        /// <summary>
+        /// Opens the system session (nxSystemOpen).
+        /// </summary>
+        public NiXnetSystem()
+        {
+            NiXnet.CheckStatus(Module1.nxSystemOpen(out m_session));
+        }
+
         #region Methods
 
         /// <returns><see cref="NiXnetDevice"/> arrays</returns>
