@@ -251,6 +251,7 @@ namespace PelveTor
                 // The status of ActionStart is discarded, so Open returns true even if starting
                 // fails.
                 stat = ActionStart();
+                portIsOpen = true;
                 return true;
             }
             return false;

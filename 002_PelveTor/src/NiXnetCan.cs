@@ -169,8 +169,8 @@ namespace PelveTor
             string[] emptyArrayInit = new string[1] { "" };
             // Both sessions use the in-memory database with an empty frame list, so they carry raw
             // frames. They are not started here; Config sets the bit rate and then starts them.
-            xNetSessionInStream = new NiXnetSession(":memory:", "", emptyArrayInit, deviceName, NiXnetMode.DataInStream);
-            xNetSessionOutStream = new NiXnetSession(":memory:", "", emptyArrayInit, deviceName, NiXnetMode.DataOutStream);
+            xNetSessionInStream = new NiXnetSession(":memory:", "", emptyArrayInit, deviceName, NiXnetMode.FrameInStream);
+            xNetSessionOutStream = new NiXnetSession(":memory:", "", emptyArrayInit, deviceName, NiXnetMode.FrameOutStream);
             return true;
         }
 
@@ -178,8 +178,8 @@ namespace PelveTor
         {
             // Close stops both sessions and drops them; Open must be called again before any
             // further use.
-            xNetSessionOutStream.Stop(NiXnetScope.DatabaseSession);
-            xNetSessionInStream.Stop(NiXnetScope.DatabaseSession);
+            xNetSessionOutStream.Stop(NiXnetScope.Normal);
+            xNetSessionInStream.Stop(NiXnetScope.Normal);
             xNetSessionInStream = null;
             xNetSessionOutStream = null;
             portIsOpen = false;
@@ -193,8 +193,8 @@ namespace PelveTor
             // are still null.
             xNetSessionOutStream.CanBitrate = bitrate;
             xNetSessionInStream.CanBitrate = bitrate;
-            xNetSessionOutStream.Start(NiXnetScope.DatabaseSession);
-            xNetSessionInStream.Start(NiXnetScope.DatabaseSession);
+            xNetSessionOutStream.Start(NiXnetScope.Normal);
+            xNetSessionInStream.Start(NiXnetScope.Normal);
             portIsOpen = true;
             return 0;
         }
