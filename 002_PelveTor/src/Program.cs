@@ -53,7 +53,15 @@ namespace PelveTor
             bool failed = false;
             try
             {
-                string linkError = linkNeeded ? OpenLink(uploader, wireline) : "";
+                string linkError;
+                try
+                {
+                    linkError = linkNeeded ? OpenLink(uploader, wireline) : "";
+                }
+                catch (Exception e)
+                {
+                    linkError = "Error: " + e.Message;
+                }
                 if (linkError != "")
                 {
                     Console.WriteLine(linkError);
