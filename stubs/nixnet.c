@@ -929,30 +929,31 @@ static nxStatus_t session_property(uint32_t ref, uint32_t id, answer *a)
     return nxErrInvalidPropertyValue;
 }
 
-static nxStatus_t copy_answer(nxStatus_t status, const answer *a, uint32_t size, void *value)
+typedef nxStatus_t (*property_answer)(uint32_t ref, uint32_t id, answer *a);
+
+/* A property read: its value, when value is given, or its size. */
+static nxStatus_t read_property(property_answer answer_of, uint32_t ref, uint32_t id, uint32_t size, void *value,
+                                uint32_t *size_out)
 {
-    if (status == 0)
-        memcpy(value, a->bytes, size < a->size ? size : a->size);
+    static answer a;
+    pthread_mutex_lock(&lock);
+    nxStatus_t status = answer_of(ref, id, &a);
+    if (status == 0 && value)
+        memcpy(value, a.bytes, size < a.size ? size : a.size);
+    if (size_out)
+        *size_out = a.size;
+    pthread_mutex_unlock(&lock);
     return status;
 }
 
 nxStatus_t nxGetProperty(uint32_t ref, uint32_t id, uint32_t size, void *value)
 {
-    static answer a;
-    pthread_mutex_lock(&lock);
-    nxStatus_t status = copy_answer(session_property(ref, id, &a), &a, size, value);
-    pthread_mutex_unlock(&lock);
-    return status;
+    return read_property(session_property, ref, id, size, value, NULL);
 }
 
 nxStatus_t nxGetPropertySize(uint32_t ref, uint32_t id, uint32_t *size)
 {
-    static answer a;
-    pthread_mutex_lock(&lock);
-    nxStatus_t status = session_property(ref, id, &a);
-    *size = a.size;
-    pthread_mutex_unlock(&lock);
-    return status;
+    return read_property(session_property, ref, id, 0, NULL, size);
 }
 
 nxStatus_t nxSetProperty(uint32_t ref, uint32_t id, uint32_t size, const void *value)
@@ -1007,21 +1008,12 @@ nxStatus_t nxdbCloseDatabase(uint32_t database_ref, uint32_t close_all)
 
 nxStatus_t nxdbGetProperty(uint32_t ref, uint32_t id, uint32_t size, void *value)
 {
-    static answer a;
-    pthread_mutex_lock(&lock);
-    nxStatus_t status = copy_answer(database_property(ref, id, &a), &a, size, value);
-    pthread_mutex_unlock(&lock);
-    return status;
+    return read_property(database_property, ref, id, size, value, NULL);
 }
 
 nxStatus_t nxdbGetPropertySize(uint32_t ref, uint32_t id, uint32_t *size)
 {
-    static answer a;
-    pthread_mutex_lock(&lock);
-    nxStatus_t status = database_property(ref, id, &a);
-    *size = a.size;
-    pthread_mutex_unlock(&lock);
-    return status;
+    return read_property(database_property, ref, id, 0, NULL, size);
 }
 
 void nxStatusToString(nxStatus_t status, uint32_t size, char *description)

@@ -11,8 +11,8 @@ namespace NiXnetDotNet
     public class NiXnet
     {
         /// <summary>
-        /// Has no members of its own here; the other classes call static helpers on NiXnet for
-        /// every property read and write.
+        /// Has no instance members; the other classes call the static helpers below for every
+        /// property read and write.
         /// </summary>
         public NiXnet()
         { }
