@@ -92,7 +92,7 @@ namespace Tests
                 NiXnetCluster cluster = database.Clusters.Single();
                 Assert.Equal("vehicle", cluster.ToString());
                 Assert.Equal(NiXnetProtocol.CAN, cluster.Protocol);
-                Assert.Equal(new[] { "Engine", "Dashboard", "Gateway" }, cluster.Ecus.Select(e => e.Name));
+                Assert.Equal(new[] { "Engine", "Dashboard", "Gateway" }, cluster.Ecus.Select(e => e.ToString()));
                 NiXnetEcu dashboard = cluster.Ecus[1];
                 Assert.Equal(new[] { "EngineData" }, dashboard.FramesReceived.Select(f => f.Name));
                 Assert.Equal(new[] { "DashboardStatus" }, dashboard.FramesTansmitted.Select(f => f.ToString()));

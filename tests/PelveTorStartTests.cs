@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -27,6 +28,13 @@ namespace Tests
             Assert.NotNull(form.Icon);
             form.Controls.OfType<Button>().Single(b => b.Text == "Close").PerformClick();
             Assert.True(form.IsDisposed);
+
+            // With no arguments the program runs the window until it is closed.
+            using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramRunner.BaseDirectory, "PelveTor.exe") + "\"") { UseShellExecute = false }))
+            {
+                Assert.False(program.WaitForExit(3000));
+                program.Kill();
+            }
         }
 
         [Fact]
