@@ -245,6 +245,8 @@ namespace PelveTor
                     return legacy ? uploader.EraseDevice(rxMsg) : uploader.EraseDeviceBootRev2(rxMsg);
                 case "-upload":
                     uploader.FilePath = command[2];
+                    // Each hex upload maps its own areas for -verify.
+                    Array.Clear(checksumAddressMap, 0, checksumAddressMap.Length);
                     if (norvevo)
                         return legacy ? uploader.EncryptedNorvevoFile(bw) : uploader.EncryptedNorvevoFileBootRev2(bw, false, command[1] == "-temp");
                     return legacy ? uploader.HexFile(bw, checksumAddressMap) : uploader.HexFileNsee(bw, checksumAddressMap);
