@@ -1,8 +1,8 @@
 /*
  * Stand-in for the target board that PelveTor programs (not a real device). See bootnode.h.
  * CAN ids: a request is (dest << 5) | src, its reply (src << 5) | dest. Replies are sent by a
- * thread about 10 ms after the request; a reply still waiting when the next request arrives is
- * sent first, since the board answers its requests in order.
+ * thread about 10 ms after the request. The board holds one reply at a time: a request that
+ * arrives before the previous reply went out replaces it.
  */
 #include "bootnode.h"
 
@@ -132,11 +132,11 @@ static void *reply_thread(void *arg)
     bootnode *b = arg;
     pthread_mutex_lock(&b->lock);
     for (;;) {
-        while (b->reply_count == 0)
+        while (!b->reply_waiting)
             pthread_cond_wait(&b->wake, &b->lock);
         uint64_t now = now_ns();
-        if (b->replies[0].due_ns > now) {
-            uint64_t wait = b->replies[0].due_ns - now;
+        if (b->reply.due_ns > now) {
+            uint64_t wait = b->reply.due_ns - now;
             struct timespec until;
             clock_gettime(CLOCK_REALTIME, &until);
             until.tv_nsec += (long)wait;
@@ -145,8 +145,8 @@ static void *reply_thread(void *arg)
             pthread_cond_timedwait(&b->wake, &b->lock, &until);
             continue;
         }
-        bootnode_reply r = b->replies[0];
-        memmove(b->replies, b->replies + 1, sizeof(bootnode_reply) * (size_t)--b->reply_count);
+        bootnode_reply r = b->reply;
+        b->reply_waiting = 0;
         pthread_mutex_unlock(&b->lock);
         b->send(b->ctx, r.id, r.data, r.length);
         pthread_mutex_lock(&b->lock);
@@ -171,32 +171,22 @@ bootnode *bootnode_new(bootnode_send_fn send, void *ctx)
     return b;
 }
 
-static void reply(bootnode *b, uint32_t id, const uint8_t *data, uint8_t length)
+/* The board holds one reply at a time: a new request replaces a reply not yet sent. */
+static void hold_reply(bootnode *b, const bootnode_reply *r)
 {
     pthread_mutex_lock(&b->lock);
-    if (b->reply_count < 64) {
-        bootnode_reply *r = &b->replies[b->reply_count++];
-        r->id = id;
-        memset(r->data, 0, 8);
-        memcpy(r->data, data, length);
-        r->length = length;
-        r->due_ns = now_ns() + REPLY_DELAY_NS;
-    }
+    b->reply_waiting = r != NULL;
+    if (r)
+        b->reply = *r;
     pthread_cond_signal(&b->wake);
     pthread_mutex_unlock(&b->lock);
 }
 
-/* Sends the replies still waiting, in order, before the next request is handled. */
-static void send_waiting_replies(bootnode *b)
+static void reply(bootnode *b, uint32_t id, const uint8_t *data, uint8_t length)
 {
-    bootnode_reply waiting[64];
-    pthread_mutex_lock(&b->lock);
-    int count = b->reply_count;
-    memcpy(waiting, b->replies, sizeof(bootnode_reply) * (size_t)count);
-    b->reply_count = 0;
-    pthread_mutex_unlock(&b->lock);
-    for (int i = 0; i < count; i++)
-        b->send(b->ctx, waiting[i].id, waiting[i].data, waiting[i].length);
+    bootnode_reply r = { id, { 0 }, length, now_ns() + REPLY_DELAY_NS };
+    memcpy(r.data, data, length);
+    hold_reply(b, &r);
 }
 
 /* ---- uploads ---- */
@@ -346,7 +336,7 @@ void bootnode_can_frame(bootnode *b, uint32_t id, const uint8_t *data, uint8_t l
     uint32_t reply_id = src << 5 | dest;
     if (length == 0 || (dest != BOOT_ADDRESS && dest != APP_ADDRESS))
         return;
-    send_waiting_replies(b);
+    hold_reply(b, NULL);
     if (dest == BOOT_ADDRESS) {
         bootloader_command(b, reply_id, data, length);
     } else if (data[0] == APP_READ_INFO && length >= 2) {

@@ -36,13 +36,13 @@ typedef struct bootnode {
     /* wireline upload: running CRC of the data bytes, and whether the final CRC matched */
     uint16_t wireline_crc;
     int wireline_match;
-    /* replies sent by a thread about 10 ms after the request */
+    /* the reply sent by a thread about 10 ms after the request */
     bootnode_send_fn send;
     void *ctx;
     pthread_mutex_t lock;
     pthread_cond_t wake;
-    bootnode_reply replies[64];
-    int reply_count;
+    bootnode_reply reply;
+    int reply_waiting;
 } bootnode;
 
 bootnode *bootnode_new(bootnode_send_fn send, void *ctx);

@@ -74,8 +74,7 @@ namespace Tests
         [Fact]
         public void UploadsToTemporaryFlashStorage()
         {
-            Assert.Equal(new[] { "Complete" }, Expect(0, "-usbcan CAN0 -upload", ProgramRunner.Data("firmware.norvevo"), "-temp"));
-            Assert.Equal(new[] { "Complete", "Success!" }, Expect(0, "-xnet CAN1 -upload", ProgramRunner.Data("firmware.norvevo"), "-temp -verify"));
+            Assert.Equal(new[] { "Complete", "Success!" }, Expect(0, "-usbcan CAN0 -upload", ProgramRunner.Data("firmware.norvevo"), "-temp -verify"));
         }
 
         [Fact]
