@@ -1025,7 +1025,7 @@ namespace PelveTor
                         else if (asciiToByteIter == 0)
                         {
                             if (lineChar[indxCount + indx] > '9')
-                                ascii = (lineChar[indxCount + indx] - 0x57) << 4;
+                                ascii = (int)CharHexToInt(lineChar, indxCount + indx, 1) << 4;
                             else
                                 ascii = (lineChar[indxCount + indx] - 0x30) << 4;
                             asciiToByteIter = 1;
@@ -1033,7 +1033,7 @@ namespace PelveTor
                         else
                         {
                             if (lineChar[indxCount + indx] > '9')
-                                ascii |= (lineChar[indxCount + indx] - 0x57);
+                                ascii |= (int)CharHexToInt(lineChar, indxCount + indx, 1);
                             else
                                 ascii |= (lineChar[indxCount + indx] - 0x30);
 
