@@ -142,8 +142,8 @@ namespace NiXnetDotNet
                 NiXnet.CheckStatus(Module1.nxReadSignalSinglePoint(m_handle, signalValues, arrayBufferSize, timestamps, arrayBufferSize));
                 for (int i = 0; i < returnTuple.Length; i++)
                 {
-                    // The raw 64-bit timestamp is used directly as DateTime ticks marked as UTC.
-                    DateTime timestamp = new DateTime((Int64)(timestamps[i]), DateTimeKind.Utc);
+                    // The driver's timestamp counts 100 ns units since 1601-01-01 UTC.
+                    DateTime timestamp = DateTime.FromFileTimeUtc((Int64)(timestamps[i]));
                     returnTuple[i] = Tuple.Create(signalValues[i], timestamp);
                 }
                 return returnTuple;
