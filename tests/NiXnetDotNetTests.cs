@@ -135,6 +135,7 @@ namespace Tests
                 Assert.Equal(new[] { "WindowControl" }, cluster.Ecus[1].FramesReceived.Select(f => f.Name));
                 Assert.Equal(new[] { "NormalTable", "DiagnosticTable" }, cluster.LinSchedules.Select(s => s.ToString()));
                 Assert.All(cluster.LinSchedules, s => Assert.Equal(NiXnetLinScheduleRunMode.Continous, s.RunMode));
+                Assert.All(cluster.LinSchedules, s => Assert.Equal("0", s.Priority));
                 Assert.Equal(255.0, cluster.Signals[1].DefaultValue);
             }
         }
@@ -151,7 +152,7 @@ namespace Tests
             output.WriteSignalSinglePoint(new[] { 88.5, -12.0, 1000.5, 42.25 });
             Tuple<Double, DateTime>[] read = input.ReadSignalSinglePoint();
             Assert.Equal(new[] { 88.5, -12.0, 1000.5, 42.25 }, read.Select(r => Math.Round(r.Item1, 6)));
-            Assert.All(read, r => Assert.NotEqual(0L, r.Item2.Ticks));
+            Assert.All(read, r => Assert.InRange(r.Item2, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1)));
             output.Dispose();
             input.Dispose();
         }

@@ -25,9 +25,7 @@ namespace NiXnetDotNet
         /// <value>The priority of the schedule.</value>
         public String Priority
         {
-            // Read through the string getter with an id whose high byte matches the numeric ids
-            // used elsewhere.
-            get { return NiXnet.GetDbStringValue(m_handle, 0x00060003u); }
+            get { return NiXnet.GetDbValue<UInt32>(m_handle, 0x00060003u).ToString(); }
         }
 
         /// <value>Specifies how the schedule is run.</value>
