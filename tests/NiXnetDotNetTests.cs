@@ -69,6 +69,7 @@ namespace Tests
             input.Dispose();
             output.Dispose();
             Assert.Throws<ExternalException>(() => input.FlushQueue());
+            Assert.Throws<ExternalException>(() => input.Start(NiXnetScope.Normal));
         }
 
         [Fact]

@@ -30,8 +30,7 @@ namespace NiXnetDotNet
         /// <param name="_scope"><see cref="NiXnetScope" /></param>
         public void Start(NiXnetScope _scope)
         {
-            // The status returned here is not checked, so a failed start raises no exception.
-            Module1.nxStart(m_handle, (UInt32)_scope);
+            NiXnet.CheckStatus(Module1.nxStart(m_handle, (UInt32)_scope));
         }
 
         /// <summary>
@@ -40,8 +39,7 @@ namespace NiXnetDotNet
         /// <param name="_scope"><see cref="NiXnetScope" /></param>
         public void Stop(NiXnetScope _scope)
         {
-            // As with Start, a failed stop goes unreported.
-            Module1.nxStop(m_handle, (UInt32)_scope);
+            NiXnet.CheckStatus(Module1.nxStop(m_handle, (UInt32)_scope));
         }
         #endregion
 
