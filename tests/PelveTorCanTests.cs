@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using Xunit;
 
 namespace Tests
@@ -85,13 +86,18 @@ namespace Tests
                 Expect(1, "-usbcan CAN0 -upload", ProgramRunner.Data("firmware.hex"), "-erase -verify"));
         }
 
-        [Fact]
-        public void ReadsTheApplicationsInfo()
+        [Theory]
+        [InlineData("-usbcan CAN0")]
+        [InlineData("-xnet CAN1")]
+        public void ReadsTheApplicationsInfo(string link)
         {
+            // Node 2 does not answer; its three tries wait 50 ms each, not seconds.
+            Stopwatch watch = Stopwatch.StartNew();
             Assert.Equal(new[] {
                 "SN: 12345, HW Info: 1234-12 r1.10, FW Info: 2.5, Node Address: 1",
                 "Error: Unable to read SN of node address[30]. Valid node address range 0-29",
-                "Error: No response!" }, Expect(1, "-usbcan CAN0 -appinfo 1 -appinfo 30 -appinfo 2"));
+                "Error: No response!" }, Expect(1, link, "-appinfo 1 -appinfo 30 -appinfo 2"));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 5);
         }
 
         [Fact]

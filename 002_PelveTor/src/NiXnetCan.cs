@@ -75,7 +75,6 @@ namespace PelveTor
 		public static uint numDevices = 0;
 		public static uint GetNumberDeviceConnected(bool driverInstalled)
 		{
-			NiXnetSystem sys = new NiXnetSystem();
 			// Has room for four devices; a fifth listed device would index past the end.
 			NiXnetDevice[] device = new NiXnetDevice[4];
 			List<string> hw = new List<string>();
@@ -83,8 +82,7 @@ namespace PelveTor
 			uint num = 0;
 			if(driverInstalled)
 			{
-				// The driverInstalled flag is checked only after the system object has already
-				// been created above.
+				NiXnetSystem sys = new NiXnetSystem();
 				foreach (NiXnetDevice dev in sys.ListDevices())
 				{
 				device[num] = dev;
@@ -203,14 +201,15 @@ namespace PelveTor
         {
             XNetRawCanStruct_t rxCanFrame= new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
-            Byte[] readData = new Byte[512];
+            Byte[] readData = new Byte[24];
             UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
             int status = 0;
             if (frameIsPending == false)
             {
                 numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
-                // The timeout here is fixed at 0.03 regardless of callers. On timeout the buffer
+                // The timeout here is fixed at 0.03 regardless of callers. One 24-byte raw frame is
+                // read, so frames queued behind it stay for the next read. On timeout the buffer
                 // stays zeroed, so the result is ID 0 and length 0.
                 status = xNetSessionInStream.ReadFrame(readData, infoArray, 0.03);
                 rxCanFrame = fromBytes(readData);
@@ -236,20 +235,20 @@ namespace PelveTor
         }
 
         /// <summary>
-        /// The timeOut argument is not passed on; the read uses 0.03, the same as ReadDataFrame.
+        /// The timeOut argument is in seconds and is passed on to the read.
         /// </summary>
         public byte[] ReadDataFrameFloatTimeout(out uint readCanId, out byte length, double timeOut)
         {
             XNetRawCanStruct_t rxCanFrame = new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
-            Byte[] readData = new Byte[512];
+            Byte[] readData = new Byte[24];
             UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
             int status = 0;
             if (frameIsPending == false)
             {
                 numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
-                status = xNetSessionInStream.ReadFrame(readData, infoArray, 0.03);
+                status = xNetSessionInStream.ReadFrame(readData, infoArray, timeOut);
                 rxCanFrame = fromBytes(readData);
                 data[0] = rxCanFrame.Data0;
                 data[1] = rxCanFrame.Data1;
@@ -276,13 +275,12 @@ namespace PelveTor
         {
             XNetRawCanStruct_t rxCanFrame = new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
-            Byte[] readData = new Byte[512];
+            Byte[] readData = new Byte[24];
             UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
             int status = 0;
-            // Integer division happens before the conversion to double: a timeOut of 25 gives 2.0,
-            // and any value under 10 gives 0.
-            double time = timeOut / 10;
+            // timeOut is in milliseconds, as for NI-CAN; the driver takes seconds: 25 gives 0.025.
+            double time = timeOut / 1000.0;
             if (frameIsPending == false)
             {
                 numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
@@ -357,16 +355,18 @@ namespace PelveTor
             UInt32[] infoArray = new uint[1];
             Byte[] rxRetryData = new Byte[8];
             UInt32[] rxInfo = new uint[1];
-            // Every attempt is made even if a reply arrives; no early exit. Only the last read is
-            // kept, and it is marked as pending even if that read timed out.
+            // Attempts end at the first frame read, which is kept. The kept read is marked as
+            // pending even if every attempt timed out.
             while (numRetry >= 0)
             {
-                WriteDataFrame(canId, data, length);
-                // The queue is flushed after the write and before the read, so a reply that has
-                // already arrived by then is discarded.
+                // The queue is flushed before the write, so a reply that arrives at once is kept.
                 xNetSessionInStream.FlushQueue();
+                WriteDataFrame(canId, data, length);
                 RxData = ReadDataFrame(out RxCanId, out RxLength, timeBetweenRetry);
                 numRetry--;
+                // A timed-out read leaves length 0.
+                if (RxLength != 0)
+                    break;
             }
             frameIsPending = true;
             return 0;
@@ -378,7 +378,7 @@ namespace PelveTor
             Byte[] rxRetryData = new Byte[8];
             UInt32[] rxInfo = new uint[1];
             // Flushed once before the loop, unlike WriteFrameWaitForResponse, so replies to
-            // earlier attempts can still be read in later ones.
+            // earlier attempts can still be read in later ones. Attempts end at the first frame read.
             xNetSessionInStream.FlushQueue();
             while (numRetry >= 0)
             {
@@ -386,6 +386,8 @@ namespace PelveTor
                 xNetSessionOutStream.Wait(0x8001, 0, 0.005, infoArray);
                 RxData = ReadDataFrameFloatTimeout(out RxCanId, out RxLength, 0.03);
                 numRetry--;
+                if (RxLength != 0)
+                    break;
             }
             frameIsPending = true;
             return 0;
