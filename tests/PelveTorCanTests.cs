@@ -79,11 +79,14 @@ namespace Tests
         }
 
         [Fact]
-        public void VerifyFailsWhenNothingWasUploadedSinceTheErase()
+        public void VerifyFailsWhenMemoryNoLongerMatchesTheUpload()
         {
             // The hex verify sends the file's areas; memory erased after the upload no longer matches.
             Assert.Equal(new[] { "Complete", "Complete", "Error: Checksum error" },
                 Expect(1, "-usbcan CAN0 -upload", ProgramRunner.Data("firmware.hex"), "-erase -verify"));
+            // The areas of a file whose data starts above address 0 are sent too.
+            Assert.Equal(new[] { "Complete", "Complete", "Flash[65536]: New value 0 (Command executed)", "Error: Checksum error" },
+                Expect(1, "-usbcan CAN0 -erase -upload", ProgramRunner.Data("firmware_high.hex"), "-writemem 0x10000 0 -verify"));
         }
 
         [Theory]

@@ -101,6 +101,9 @@ namespace Tests
             // is not supported.
             Assert.Equal(new[] { "Complete", "Complete", "Error: Hex verification not supported" },
                 Expect(1, "-legacy -erase -upload", ProgramRunner.Data("firmware.hex"), "-verify"));
+            // The areas of a file whose data starts above address 0 are checked too.
+            Assert.Equal(new[] { "Complete", "Complete", "Error: Checksum error" },
+                Expect(1, "-legacy -upload", ProgramRunner.Data("firmware_high.hex"), "-erase -verify"));
         }
 
         [Fact]

@@ -824,8 +824,7 @@ namespace PelveTor
                 if (controlType == 0x00)
                 {
                     // A data record that does not start where the current area ends opens a new
-                    // entry at the next index. Entry 0 is only extended when a record lands
-                    // exactly at its start plus length.
+                    // entry at the next index, or takes entry 0 while that is still empty.
                     if(truncatedAddress != (checksumAddressMap[memIndex].startAddress + checksumAddressMap[memIndex].length) && !initSegment)
                         initSegment = true;
 
@@ -835,7 +834,7 @@ namespace PelveTor
                             initSegment = false;
                         else
                         {
-                            memIndex++;
+                            if (checksumAddressMap[memIndex].length != 0) memIndex++;
                             initSegment = false;
                             checksumAddressMap[memIndex].startAddress = truncatedAddress;
                             checksumAddressMap[memIndex].length = 0;
@@ -978,7 +977,7 @@ namespace PelveTor
                             initSegment = false;
                         else
                         {
-                            memIndex++;
+                            if (checksumAddressMap[memIndex].length != 0) memIndex++;
                             initSegment = false;
                             checksumAddressMap[memIndex].startAddress = truncatedAddress;
                             checksumAddressMap[memIndex].length = 0;
