@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -65,6 +66,11 @@ namespace Tests
             try
             {
                 Assert.Equal(new[] { "Error: No response from device, check connection and try again." }, Expect(1, "-legacy -connect"));
+                // A board that answers only after the first request timed out gets it again.
+                Task<string[]> late = Task.Run(() => Expect(0, "-legacy -connect"));
+                Thread.Sleep(2000);
+                board.Signal("CONT");
+                Assert.Equal(new[] { "Connected to device" }, late.Result);
             }
             finally
             {

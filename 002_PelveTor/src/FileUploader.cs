@@ -3165,7 +3165,7 @@ namespace PelveTor
                 }
                 catch (TimeoutException)
                 {
-                    return 1;
+                    if (valid) return 1;
                 }
             }
             return 0;
@@ -3414,8 +3414,8 @@ namespace PelveTor
 
                 try
                 {
-                    // rxLength is reset per attempt, but rxIndx is not. After a partial reply and
-                    // a retry, the next bytes land after the old ones.
+                    // rxLength is reset per attempt, and rxIndx need not be: only an attempt that
+                    // read no byte is retried, and a partial reply returns 1.
                     rxLength[0] = 0;
                     while (rxLength[0] < 7)
                     {
@@ -3434,6 +3434,7 @@ namespace PelveTor
                 }
                 catch (TimeoutException)
                 {
+                    if (valid) return 1;
                 }
             }
             return 0;
