@@ -150,6 +150,21 @@ namespace Tests
         }
 
         [Fact]
+        public void Rev2JobsOverSerialReportTheRepliesThatMonoNeverDelivers()
+        {
+            // Mono's SerialPort raises no DataReceived, so each Rev2 request over serial times out.
+            // The framed messages go to a board of their own, away from the other tests.
+            using (SerialBoard rev2Board = new SerialBoard())
+            {
+                Assert.Equal(new[] { "Error: No response from device.", "Error: No response from device" },
+                    ProgramRunner.Run("-com", rev2Board.Link, "-upload", ProgramRunner.Data("firmware.hex"), "-verify").Item2);
+                // Framing escapes each of these bytes, so the framed messages outgrow 16 bytes.
+                Assert.Equal(new[] { "Error: No response from device.", "Error: No response from device, check connection and try again." },
+                    ProgramRunner.Run("-com", rev2Board.Link, "-framing -data32 -writemem 0x020202 0x03030303 -writebootinfo 2 0x03030303").Item2);
+            }
+        }
+
+        [Fact]
         public void APortThatDoesNotExistIsAnError()
         {
             Tuple<int, string[]> run = ProgramRunner.Run("-com /dev/no-such-port -legacy -connect");

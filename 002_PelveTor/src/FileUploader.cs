@@ -455,6 +455,7 @@ namespace PelveTor
                         // The wireline path reads no reply, so the pause below is the only pacing
                         // between chunks.
                         result = SerialTransmit(port, msgToSend, msgLgth);
+                        if (result == 2) return "Error: Unable to transmit on " + port.PortName + ", check your settings.\r";
                         System.Threading.Thread.Sleep(250);
                     }
                     else if (canPort.portIsOpen)
@@ -1496,6 +1497,13 @@ namespace PelveTor
                     msgLength = FrameMessage(msgToSend, msgLength);
 
                     int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgReceived, out rxLength, true, 5, 500);
+
+                    // Determine if response was received
+                    if (result == 1) return "Error: No response from device\r";
+                    else if (result == 2) return "Error: Unable to transmit on " + port.PortName + ", check your settings.\r";
+
+                    if (msgReceived[4] != 0x01) return "Error: Checksum error\r";
+
                     return "Success!\r";
                 }
             }
@@ -1692,7 +1700,7 @@ namespace PelveTor
                         // Version bytes come from serialResponse, which the receive handler
                         // filled, not from rxMsg.
                         UInt32 tmp = (((UInt32)serialResponse[6]) << 16) + (((UInt32)serialResponse[5]) << 8) + serialResponse[4];
-                        if (tmp > 0x300) // rev2.0.0 or higher
+                        if (tmp >= 0x300) // rev2.0.0 or higher
                         {
                             Byte rev = serialResponse[4];
                             tmp = (((UInt32)serialResponse[6]) << 8) + (UInt32)serialResponse[5];
@@ -2468,7 +2476,7 @@ namespace PelveTor
             port.WriteTimeout = 50;
 
             Byte[] msgToSend2 = new Byte[16];
-            Byte[] msgToSend = new Byte[16];
+            Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
             msgToSend[0] = 0x1E;
@@ -2541,7 +2549,7 @@ namespace PelveTor
             port.WriteTimeout = 50;
 
             Byte[] msgToSend2 = new Byte[16];
-            Byte[] msgToSend = new Byte[16];
+            Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
             msgToSend[0] = 0x1E;
