@@ -24,7 +24,7 @@ namespace NiXnetDotNet
 
         public static T GetValue<T>(UInt32 _handle, UInt32 _id) where T : struct
         {
-            return ReadValue<T>(Module1.nxGetProperty, _handle, _id);
+            return ReadValue<T>(NativeMethods.nxGetProperty, _handle, _id);
         }
 
         public static void SetValue<T>(UInt32 _handle, UInt32 _id, T _value) where T : struct
@@ -37,7 +37,7 @@ namespace NiXnetDotNet
                     Marshal.WriteByte(buffer, (Boolean)(object)_value ? (Byte)1 : (Byte)0);
                 else
                     Marshal.StructureToPtr(_value, buffer, false);
-                CheckStatus(Module1.nxSetProperty(_handle, _id, size, buffer));
+                CheckStatus(NativeMethods.nxSetProperty(_handle, _id, size, buffer));
             }
             finally
             {
@@ -47,12 +47,12 @@ namespace NiXnetDotNet
 
         public static String GetStringValue(UInt32 _handle, UInt32 _id)
         {
-            return ReadString(Module1.nxGetProperty, Module1.nxGetPropertySize, _handle, _id);
+            return ReadString(NativeMethods.nxGetProperty, NativeMethods.nxGetPropertySize, _handle, _id);
         }
 
         public static T[] GetArrayValue<T>(UInt32 _handle, UInt32 _id) where T : struct
         {
-            return ReadArray<T>(Module1.nxGetProperty, Module1.nxGetPropertySize, _handle, _id);
+            return ReadArray<T>(NativeMethods.nxGetProperty, NativeMethods.nxGetPropertySize, _handle, _id);
         }
 
         #endregion
@@ -61,17 +61,17 @@ namespace NiXnetDotNet
 
         public static T GetDbValue<T>(UInt32 _handle, UInt32 _id) where T : struct
         {
-            return ReadValue<T>(Module1.nxdbGetProperty, _handle, _id);
+            return ReadValue<T>(NativeMethods.nxdbGetProperty, _handle, _id);
         }
 
         public static String GetDbStringValue(UInt32 _handle, UInt32 _id)
         {
-            return ReadString(Module1.nxdbGetProperty, Module1.nxdbGetPropertySize, _handle, _id);
+            return ReadString(NativeMethods.nxdbGetProperty, NativeMethods.nxdbGetPropertySize, _handle, _id);
         }
 
         public static T[] GetDbArrayValue<T>(UInt32 _handle, UInt32 _id) where T : struct
         {
-            return ReadArray<T>(Module1.nxdbGetProperty, Module1.nxdbGetPropertySize, _handle, _id);
+            return ReadArray<T>(NativeMethods.nxdbGetProperty, NativeMethods.nxdbGetPropertySize, _handle, _id);
         }
 
         #endregion
@@ -86,7 +86,7 @@ namespace NiXnetDotNet
             if (_status < 0)
             {
                 Byte[] description = new Byte[2048];
-                Module1.nxStatusToString(_status, (UInt32)description.Length, description);
+                NativeMethods.nxStatusToString(_status, (UInt32)description.Length, description);
                 String message = Encoding.ASCII.GetString(description, 0, Math.Max(0, Array.IndexOf(description, (Byte)0)));
                 throw new ExternalException(message, _status);
             }

@@ -17,7 +17,7 @@ namespace NiXnetDotNet
         /// </summary>
         public NiXnetDataBase(String _database)
         {
-            NiXnet.CheckStatus(Module1.nxdbOpenDatabase(_database, out m_handle));
+            NiXnet.CheckStatus(NativeMethods.nxdbOpenDatabase(_database, out m_handle));
         }
 
         #region Properties
@@ -44,7 +44,7 @@ namespace NiXnetDotNet
         private void CloseDatabase()
         {
             // The second argument is passed as 0.
-            NiXnet.CheckStatus(Module1.nxdbCloseDatabase(m_handle, 0));
+            NiXnet.CheckStatus(NativeMethods.nxdbCloseDatabase(m_handle, 0));
         }
 
         protected virtual void Dispose(bool disposing)

@@ -17,7 +17,7 @@ namespace NiXnetDotNet
         /// </summary>
         public NiXnetSession(String _database, String _cluster, String[] _list, String _interface, NiXnetMode _mode)
         {
-            NiXnet.CheckStatus(Module1.nxCreateSession(_database, _cluster, String.Join(",", _list), _interface, (UInt32)_mode, out m_handle));
+            NiXnet.CheckStatus(NativeMethods.nxCreateSession(_database, _cluster, String.Join(",", _list), _interface, (UInt32)_mode, out m_handle));
         }
 
         #region Methods
@@ -30,7 +30,7 @@ namespace NiXnetDotNet
         /// <param name="_scope"><see cref="NiXnetScope" /></param>
         public void Start(NiXnetScope _scope)
         {
-            NiXnet.CheckStatus(Module1.nxStart(m_handle, (UInt32)_scope));
+            NiXnet.CheckStatus(NativeMethods.nxStart(m_handle, (UInt32)_scope));
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace NiXnetDotNet
         /// <param name="_scope"><see cref="NiXnetScope" /></param>
         public void Stop(NiXnetScope _scope)
         {
-            NiXnet.CheckStatus(Module1.nxStop(m_handle, (UInt32)_scope));
+            NiXnet.CheckStatus(NativeMethods.nxStop(m_handle, (UInt32)_scope));
         }
         #endregion
 
@@ -130,14 +130,14 @@ namespace NiXnetDotNet
             // call.
             Tuple<Double, DateTime>[] returnTuple = new Tuple<double, DateTime>[NiXnet.GetValue<UInt32>(m_handle, 0x00100005u)];
             // Unmanaged buffers, freed in the finally block whether the read succeeds or throws.
-            Double* signalValues   = (Double*)Module1.qq((UInt32)returnTuple.Length * sizeof(Double));
-            UInt64* timestamps     = (UInt64*)Module1.qq((UInt32)returnTuple.Length * sizeof(UInt64));
+            Double* signalValues   = (Double*)NativeMethods.Allocate((UInt32)returnTuple.Length * sizeof(Double));
+            UInt64* timestamps     = (UInt64*)NativeMethods.Allocate((UInt32)returnTuple.Length * sizeof(UInt64));
             try
             {
                 // One size is used for both buffers, which is right only because Double and UInt64
                 // are both 8 bytes; three signals give 24 bytes.
                 UInt32 arrayBufferSize = (UInt32)returnTuple.Length * sizeof(UInt64);
-                NiXnet.CheckStatus(Module1.nxReadSignalSinglePoint(m_handle, signalValues, arrayBufferSize, timestamps, arrayBufferSize));
+                NiXnet.CheckStatus(NativeMethods.nxReadSignalSinglePoint(m_handle, signalValues, arrayBufferSize, timestamps, arrayBufferSize));
                 for (int i = 0; i < returnTuple.Length; i++)
                 {
                     // The driver's timestamp counts 100 ns units since 1601-01-01 UTC.
@@ -148,8 +148,8 @@ namespace NiXnetDotNet
             }
             finally
             {
-                Module1.qo(signalValues);
-                Module1.qo(timestamps);
+                NativeMethods.Free(signalValues);
+                NativeMethods.Free(timestamps);
             }
         }
         #endregion
@@ -164,16 +164,16 @@ namespace NiXnetDotNet
         {
             // Copies the values into unmanaged memory; the byte count passed is eight times the
             // number of values.
-            Double* values = (Double*)Module1.qq((UInt32)_values.Length * sizeof(Double));
+            Double* values = (Double*)NativeMethods.Allocate((UInt32)_values.Length * sizeof(Double));
             try
             {
                 for (int i = 0; i < _values.Length; i++)
                     values[i] = _values[i];
-                NiXnet.CheckStatus(Module1.nxWriteSignalSinglePoint(m_handle, values, (UInt32)_values.Length * sizeof(Double)));
+                NiXnet.CheckStatus(NativeMethods.nxWriteSignalSinglePoint(m_handle, values, (UInt32)_values.Length * sizeof(Double)));
             }
             finally
             {
-                Module1.qo(values);
+                NativeMethods.Free(values);
             }
         }
 
@@ -189,17 +189,17 @@ namespace NiXnetDotNet
         public unsafe void WriteFrame(Byte[] _buffer)
         {
             // Copies the caller's bytes unchanged; the driver interprets them as packed frames.
-            Byte* buffer = (Byte*)Module1.qq((UInt32)_buffer.Length);
+            Byte* buffer = (Byte*)NativeMethods.Allocate((UInt32)_buffer.Length);
             try
             {
                 for (int i = 0; i < _buffer.Length; i++)
                     buffer[i] = _buffer[i];
                 // 2.0 is the timeout passed to the driver for the frame write.
-                NiXnet.CheckStatus(Module1.nxWriteFrame(m_handle, buffer, (UInt32)_buffer.Length, 2.0));
+                NiXnet.CheckStatus(NativeMethods.nxWriteFrame(m_handle, buffer, (UInt32)_buffer.Length, 2.0));
             }
             finally
             {
-                Module1.qo(buffer);
+                NativeMethods.Free(buffer);
             }
         }
 
@@ -213,11 +213,11 @@ namespace NiXnetDotNet
         /// </summary>
         public unsafe Int32 ReadFrame(Byte[] _buffer, UInt32[] _info, Double _timeout)
         {
-            Byte* buffer = (Byte*)Module1.qq((UInt32)_buffer.Length);
+            Byte* buffer = (Byte*)NativeMethods.Allocate((UInt32)_buffer.Length);
             try
             {
                 UInt32 bytesReturned;
-                Int32 status = Module1.nxReadFrame(m_handle, buffer, (UInt32)_buffer.Length, _timeout, out bytesReturned);
+                Int32 status = NativeMethods.nxReadFrame(m_handle, buffer, (UInt32)_buffer.Length, _timeout, out bytesReturned);
                 for (int i = 0; i < bytesReturned; i++)
                     _buffer[i] = buffer[i];
                 _info[0] = bytesReturned;
@@ -225,7 +225,7 @@ namespace NiXnetDotNet
             }
             finally
             {
-                Module1.qo(buffer);
+                NativeMethods.Free(buffer);
             }
         }
 
@@ -238,7 +238,7 @@ namespace NiXnetDotNet
         /// </summary>
         public Int32 Wait(UInt32 _condition, UInt32 _paramIn, Double _timeout, UInt32[] _paramOut)
         {
-            return Module1.nxWait(m_handle, _condition, _paramIn, _timeout, out _paramOut[0]);
+            return NativeMethods.nxWait(m_handle, _condition, _paramIn, _timeout, out _paramOut[0]);
         }
 
         #endregion
@@ -249,7 +249,7 @@ namespace NiXnetDotNet
         /// </summary>
         public void FlushQueue()
         {
-            NiXnet.CheckStatus(Module1.nxFlush(this.m_handle));
+            NiXnet.CheckStatus(NativeMethods.nxFlush(m_handle));
         }
 
         #endregion
@@ -260,7 +260,7 @@ namespace NiXnetDotNet
 
         private void Clear()
         {
-            NiXnet.CheckStatus(Module1.nxClear(m_handle));
+            NiXnet.CheckStatus(NativeMethods.nxClear(m_handle));
         }
 
         /// <summary>

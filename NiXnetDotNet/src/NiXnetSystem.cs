@@ -18,7 +18,7 @@ namespace NiXnetDotNet
         /// </summary>
         public NiXnetSystem()
         {
-            NiXnet.CheckStatus(Module1.nxSystemOpen(out m_session));
+            NiXnet.CheckStatus(NativeMethods.nxSystemOpen(out m_session));
         }
 
         #region Methods
@@ -62,7 +62,7 @@ namespace NiXnetDotNet
         /// </summary>
         private void Close()
         {
-            NiXnet.CheckStatus(Module1.nxSystemClose(m_session));
+            NiXnet.CheckStatus(NativeMethods.nxSystemClose(m_session));
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace NiXnetDotNet
     /// Declarations of the NI-XNET C API (nixnet.dll) called by the wrapper, and the unmanaged
     /// allocate and free pair used for the session buffers.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class NativeMethods
     {
         const String Dll = "nixnet.dll";
 
@@ -86,14 +86,14 @@ namespace NiXnetDotNet
         #region Memory
 
         /// <summary>
-        /// Allocates size bytes of unmanaged memory; qo frees it.
+        /// Allocates size bytes of unmanaged memory; Free frees it.
         /// </summary>
-        public static void* qq(UInt32 size)
+        public static void* Allocate(UInt32 size)
         {
             return (void*)Marshal.AllocHGlobal((int)size);
         }
 
-        public static void qo(void* memory)
+        public static void Free(void* memory)
         {
             Marshal.FreeHGlobal((IntPtr)memory);
         }
