@@ -77,8 +77,6 @@ namespace PelveTor
 		{
 			// Has room for four devices; a fifth listed device would index past the end.
 			NiXnetDevice[] device = new NiXnetDevice[4];
-			List<string> hw = new List<string>();
-			uint SN = 0;
 			uint num = 0;
 			if(driverInstalled)
 			{
@@ -86,7 +84,6 @@ namespace PelveTor
 				foreach (NiXnetDevice dev in sys.ListDevices())
 				{
 				device[num] = dev;
-				SN = dev.SerialNumber;
 				num++;
 				}
 			}
@@ -100,7 +97,6 @@ namespace PelveTor
 		public static string[] GetDeviceTypeConnected(uint numDevice)
 		{
 			NiXnetSystem sys = new NiXnetSystem();
-			NiXnetDevice[] device = new NiXnetDevice[4];
 			List<string> hw = new List<string>();
 			
 			foreach (NiXnetDevice dev in sys.ListDevices())
@@ -114,7 +110,6 @@ namespace PelveTor
 		{	
 			NiXnetSystem sys = new NiXnetSystem();
 			NiXnetDevice[] device = new NiXnetDevice[4];
-			NiXnetInterface[,] ifaces = new NiXnetInterface[4,4];
 			List<uint> num = new List<uint>();
 			
 			uint cnt = 0;
@@ -143,7 +138,6 @@ namespace PelveTor
 		{
 			NiXnetSystem sys = new NiXnetSystem();
 			NiXnetDevice[] device = new NiXnetDevice[4];
-			NiXnetInterface[,] ifaces = new NiXnetInterface[4,4];
 			List<string> iFaces = new List<string>();
 			
 			uint cnt = 0;
@@ -202,16 +196,13 @@ namespace PelveTor
             XNetRawCanStruct_t rxCanFrame= new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
             Byte[] readData = new Byte[24];
-            UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
-            int status = 0;
             if (frameIsPending == false)
             {
-                numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
                 // The timeout here is fixed at 0.03 regardless of callers. One 24-byte raw frame is
                 // read, so frames queued behind it stay for the next read. On timeout the buffer
                 // stays zeroed, so the result is ID 0 and length 0.
-                status = xNetSessionInStream.ReadFrame(readData, infoArray, 0.03);
+                xNetSessionInStream.ReadFrame(readData, infoArray, 0.03);
                 rxCanFrame = fromBytes(readData);
                 data[0] = rxCanFrame.Data0;
                 data[1] = rxCanFrame.Data1;
@@ -242,13 +233,10 @@ namespace PelveTor
             XNetRawCanStruct_t rxCanFrame = new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
             Byte[] readData = new Byte[24];
-            UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
-            int status = 0;
             if (frameIsPending == false)
             {
-                numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
-                status = xNetSessionInStream.ReadFrame(readData, infoArray, timeOut);
+                xNetSessionInStream.ReadFrame(readData, infoArray, timeOut);
                 rxCanFrame = fromBytes(readData);
                 data[0] = rxCanFrame.Data0;
                 data[1] = rxCanFrame.Data1;
@@ -276,15 +264,12 @@ namespace PelveTor
             XNetRawCanStruct_t rxCanFrame = new XNetRawCanStruct_t();
             Byte[] data = new Byte[8];
             Byte[] readData = new Byte[24];
-            UInt32 numFramesRead = 0;
             UInt32[] infoArray = new uint[1];
-            int status = 0;
             // timeOut is in milliseconds, as for NI-CAN; the driver takes seconds: 25 gives 0.025.
             double time = timeOut / 1000.0;
             if (frameIsPending == false)
             {
-                numFramesRead = xNetSessionInStream.NumberOfFramesOrSignals;
-                status = xNetSessionInStream.ReadFrame(readData, infoArray, time);
+                xNetSessionInStream.ReadFrame(readData, infoArray, time);
                 rxCanFrame = fromBytes(readData);
                 data[0] = rxCanFrame.Data0;
                 data[1] = rxCanFrame.Data1;
@@ -318,12 +303,7 @@ namespace PelveTor
         /// </summary>
         public override uint FrameIsPending()
         {
-            uint tmp = 0;
-            if (frameIsPending)
-                tmp = 1;
-            else
-                tmp = 0;
-            return tmp;
+            return frameIsPending ? 1u : 0u;
         }
 
         /// <summary>
@@ -345,16 +325,12 @@ namespace PelveTor
             txCanFrame.Data6 = data[6];
             txCanFrame.Data7 = data[7];
             txCanFrame.DataLength = length;
-            UInt32[] infoArray = new uint[1];
             xNetSessionOutStream.WriteFrame(getBytes(txCanFrame));
             return 0;
         }
 
         public override int WriteFrameWaitForResponse(uint canId, byte[] data, byte length, int numRetry, uint timeBetweenRetry)
         {
-            UInt32[] infoArray = new uint[1];
-            Byte[] rxRetryData = new Byte[8];
-            UInt32[] rxInfo = new uint[1];
             // Attempts end at the first frame read, which is kept. The kept read is marked as
             // pending even if every attempt timed out.
             while (numRetry >= 0)
@@ -375,15 +351,13 @@ namespace PelveTor
 		public override int WriteFrameWaitForResponseConnect(uint canId, byte[] data, byte length, int numRetry, uint timeBetweenRetry)
         {
             UInt32[] infoArray = new uint[1];
-            Byte[] rxRetryData = new Byte[8];
-            UInt32[] rxInfo = new uint[1];
             // Flushed once before the loop, unlike WriteFrameWaitForResponse, so replies to
             // earlier attempts can still be read in later ones. Attempts end at the first frame read.
             xNetSessionInStream.FlushQueue();
             while (numRetry >= 0)
             {
                 WriteDataFrame(canId, data, length);
-                xNetSessionOutStream.Wait(0x8001, 0, 0.005, infoArray);
+                xNetSessionOutStream.Wait((UInt32)NiXnetCondition.TransmitComplete, 0, 0.005, infoArray);
                 RxData = ReadDataFrameFloatTimeout(out RxCanId, out RxLength, 0.03);
                 numRetry--;
                 if (RxLength != 0)
@@ -398,7 +372,7 @@ namespace PelveTor
 			UInt32[] statusArray = new uint[1];
 			// The timeout in milliseconds is converted to seconds: the default 1 becomes 0.001.
 			double time = (timeout / 1000.0);
-            xNetSessionOutStream.Wait(0x8001, 0, time, statusArray);
+            xNetSessionOutStream.Wait((UInt32)NiXnetCondition.TransmitComplete, 0, time, statusArray);
             return 0;
 		}
 
