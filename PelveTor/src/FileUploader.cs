@@ -298,8 +298,8 @@ namespace PelveTor
                     int rxLength = 0;
 
                     // Set protocol indicators
-                    msgToSend[0] = 0x1E;
-                    msgToSend[1] = 0x00;
+                    msgToSend[0] = (Byte)BootAdr.BOOT;
+                    msgToSend[1] = (Byte)BootAdr.GUI;
                     msgToSend[2] = 0x06;
 
                     if (line.Contains(@"truncated"))
@@ -378,8 +378,8 @@ namespace PelveTor
                     if (wirelineUpdate)
                         linuxEolEscape = 40;
 
-                    msgToSend[0] = 0x1E;
-                    msgToSend[1] = 0x00;
+                    msgToSend[0] = (Byte)BootAdr.BOOT;
+                    msgToSend[1] = (Byte)BootAdr.GUI;
                     msgToSend[3] = (byte)BootCommand.PROGRAM_FLASH;
 
                     // Transfer loop (max message size for this protocol is 255 bytes)
@@ -552,8 +552,8 @@ namespace PelveTor
                             int dataIter = msgLgth - 6;
 
                             Byte[] txData = new byte[32];
-                            txData[0] = 0x1E;
-                            txData[1] = 0x00;
+                            txData[0] = (Byte)BootAdr.BOOT;
+                            txData[1] = (Byte)BootAdr.GUI;
                             txData[2] = 0x06;
                             txData[3] = (Byte)BootCommand.CAN_START_OF_DATA;
 
@@ -573,8 +573,8 @@ namespace PelveTor
                             UInt32 data_cksum = 0x00000000;
                             while (dataIter > 0)
                             {
-                                txData[0] = 0x1E;
-                                txData[1] = 0x00;
+                                txData[0] = (Byte)BootAdr.BOOT;
+                                txData[1] = (Byte)BootAdr.GUI;
                                 txData[3] = (Byte)BootCommand.CAN_DATA_FRAME;
 
                                 if (dataIter >= 0x07)
@@ -628,8 +628,8 @@ namespace PelveTor
                                 }
                             }
 
-                            txData[0] = 0x1E;
-                            txData[1] = 0x00;
+                            txData[0] = (Byte)BootAdr.BOOT;
+                            txData[1] = (Byte)BootAdr.GUI;
                             txData[3] = (Byte)BootCommand.PROGRAM_FLASH;
                             txData[4] = (Byte)data_cksum;
                             txData[5] = (Byte)(data_cksum >> 8);
@@ -637,8 +637,8 @@ namespace PelveTor
                             CrcCalculateCcitt(txData, 0, 6, true);
                             // Only dest, source and command are checked, so filling these three
                             // bytes is enough to arm the match.
-                            serialExpResponse[0] = 0x00;
-                            serialExpResponse[1] = 0x1E;
+                            serialExpResponse[0] = (Byte)BootAdr.GUI;
+                            serialExpResponse[1] = (Byte)BootAdr.BOOT;
                             serialExpResponse[3] = (Byte)BootCommand.PROGRAM_FLASH;
 
                             // correctly frame out message
@@ -1001,8 +1001,8 @@ namespace PelveTor
                     int ascii = 0;
                     int linuxEolEscape = 200;
 
-                    msgToSend[0] = 0x1E;
-                    msgToSend[1] = 0x00;
+                    msgToSend[0] = (Byte)BootAdr.BOOT;
+                    msgToSend[1] = (Byte)BootAdr.GUI;
                     msgToSend[3] = (Byte)BootCommand.PROGRAM_FLASH;
 
                     // Transfer loop (max message size for this protocol is 255 bytes)
@@ -1302,8 +1302,8 @@ namespace PelveTor
 
             if (norvevoFormat)
             {
-                msgToSend[0] = 0x1E;
-                msgToSend[1] = 0x00;
+                msgToSend[0] = (Byte)BootAdr.BOOT;
+                msgToSend[1] = (Byte)BootAdr.GUI;
 				msgToSend[2] = 0x06;
 				msgToSend[3] = (Byte)BootCommand.VERIFY_FLASH_ENCRYPT;
 
@@ -1358,8 +1358,8 @@ namespace PelveTor
 
                 while (!((checksumAddressMap[indx].checksum == 0) && (checksumAddressMap[indx].length == 0) && (checksumAddressMap[indx].startAddress == 0)))
                 {
-                    msgToSend[0] = 0x1E;
-                    msgToSend[1] = 0x00;
+                    msgToSend[0] = (Byte)BootAdr.BOOT;
+                    msgToSend[1] = (Byte)BootAdr.GUI;
                     // 23 bytes: 4 header bytes, 17 from ChecksumMapToArray and 2 CRC bytes, with
                     // the CRC at 21–22.
                     msgToSend[2] = 0x17;
@@ -1461,8 +1461,8 @@ namespace PelveTor
                     indx++;
                 }
 
-                msgToSend[0] = 0x1E;
-                msgToSend[1] = 0x00;
+                msgToSend[0] = (Byte)BootAdr.BOOT;
+                msgToSend[1] = (Byte)BootAdr.GUI;
                 msgToSend[2] = 0x06;
                 msgToSend[3] = (Byte)BootCommand.VERIFY_FLASH_ENCRYPT;
 
@@ -1564,8 +1564,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;        // destination
-            msgToSend[1] = 0x00;        // source
+            msgToSend[0] = (Byte)BootAdr.BOOT;        // destination
+            msgToSend[1] = (Byte)BootAdr.GUI;        // source
             msgToSend[3] = (Byte)BootCommand.FW_UPDATE_MODE;        // command
 
             int msgLength;
@@ -1603,8 +1603,7 @@ namespace PelveTor
 
                 // Build CAN frame and wait for Response
                 CanFrame txFrame = CanBuildFrameNsee(msgToSend[0], msgToSend[1], (Byte)(msgLength - 5), txData);
-                // Expected reply is FW_UPDATE_MODE (0x55) from the bootloader.
-                CanFrame expResponseFrame = CanBuildResponseFrame(msgToSend[1], msgToSend[0], 0x55);
+                CanFrame expResponseFrame = CanBuildResponseFrame(msgToSend[1], msgToSend[0], (Byte)BootCommand.FW_UPDATE_MODE);
                 CanFrame rxFrame = new CanFrame();
                 int result = CanTranscieveNseeConnect(txFrame, ref rxFrame, expResponseFrame, 5, 30);
 
@@ -1637,7 +1636,7 @@ namespace PelveTor
             }
             else
             {
-                serialExpResponse[0] = 0x00;
+                serialExpResponse[0] = (Byte)BootAdr.GUI;
                 serialExpResponse[1] = (Byte)BootAdr.BOOT;
                 serialExpResponse[3] = (Byte)BootCommand.FW_UPDATE_MODE;
                 int timeOut = 5;
@@ -1662,10 +1661,10 @@ namespace PelveTor
                     // Second request always carries a serial number. Without one from the user, it
                     // takes bytes 4..7 of the first reply, so later commands go to the device that
                     // answered first.
-                    msgToSend[0] = 0x1E;
-                    msgToSend[1] = 0x00;
+                    msgToSend[0] = (Byte)BootAdr.BOOT;
+                    msgToSend[1] = (Byte)BootAdr.GUI;
                     msgToSend[2] = 0x0A;
-                    msgToSend[3] = 0x55;
+                    msgToSend[3] = (Byte)BootCommand.FW_UPDATE_MODE;
                     if (sn == -1)
                     {
                         msgToSend[4] = rxMsg[4];
@@ -1684,7 +1683,7 @@ namespace PelveTor
                     // Create CRC with 0 in crc portion of message
                     crc = CrcCalculateCcitt(msgToSend, 0, 8, true);
                     msgLength = 0x0A;
-                    serialExpResponse[0] = 0x00;
+                    serialExpResponse[0] = (Byte)BootAdr.GUI;
                     serialExpResponse[1] = (Byte)BootAdr.BOOT;
                     serialExpResponse[3] = (Byte)BootCommand.FW_UPDATE_MODE;
 
@@ -1940,8 +1939,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[10];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x06;
             msgToSend[3] = (Byte)BootCommand.ERASE_FLASH;
             UInt16 crc = CrcCalculateCcitt(msgToSend, 0, 4, true);
@@ -1995,8 +1994,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[10];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x06;
             msgToSend[3] = (Byte)BootCommand.READ_SNO;
 
@@ -2031,7 +2030,7 @@ namespace PelveTor
             }
             else
             {
-                serialExpResponse[0] = 0x00;
+                serialExpResponse[0] = (Byte)BootAdr.GUI;
                 serialExpResponse[1] = (Byte)BootAdr.BOOT;
                 serialExpResponse[3] = (Byte)BootCommand.READ_SNO;
                 int timeout = 5;
@@ -2069,8 +2068,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[10];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x07;
             msgToSend[3] = (Byte)BootCommand.READ_BOOT_INFO;
             msgToSend[4] = boot_info_indx;
@@ -2443,7 +2442,7 @@ namespace PelveTor
             mapArray[4] = 0x0C;
             mapArray[5] = 0x00;
             mapArray[6] = 0x00;
-            mapArray[7] = 0xFF;
+            mapArray[7] = (Byte)BootCommand.CHECKSUM_INFO;
             mapArray[8] = (byte)((checksumAddressMap[index].startAddress & 0xFF000000) >> 24);
             mapArray[9] = (byte)((checksumAddressMap[index].startAddress & 0x00FF0000) >> 16);
             mapArray[10] = (byte)((checksumAddressMap[index].startAddress & 0x0000FF00) >> 8);
@@ -2479,8 +2478,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x0B;
             msgToSend[3] = (Byte)BootCommand.WRITE_BOOT_INFO;
             msgToSend[4] = boot_info_indx;
@@ -2552,8 +2551,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[3] = (Byte)BootCommand.MODIFY_FLASH;
             msgToSend[4] = (Byte)(address);
             msgToSend[5] = (Byte)(address >> 8);
@@ -2637,8 +2636,8 @@ namespace PelveTor
             Byte[] msgToSend = new Byte[16];
             int rxLength = 0;
 
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x09;
             msgToSend[3] = (Byte)BootCommand.READ_MEMORY_LOCATION;
             msgToSend[4] = (Byte)(address);
@@ -2745,8 +2744,8 @@ namespace PelveTor
             int[] rxLength = new int[1];
 
             // Set protocol indicators
-            msgToSend[0] = 0x1E;
-            msgToSend[1] = 0x00;
+            msgToSend[0] = (Byte)BootAdr.BOOT;
+            msgToSend[1] = (Byte)BootAdr.GUI;
             msgToSend[2] = 0x06;
             msgToSend[3] = (Byte)BootCommand.EXIT_FW_UPDATE;
 
@@ -3350,11 +3349,11 @@ namespace PelveTor
 
                         // A wrong first byte restarts at index 0. A wrong second byte keeps only
                         // the first, so a run like 00 00 1E still syncs.
-                        if (rxMsg[0] != 0x00)
+                        if (rxMsg[0] != (Byte)BootAdr.GUI)
                         {
                             rxIndx = 0;
                         }
-                        else if (rxMsg[1] != 0x1E)
+                        else if (rxMsg[1] != (Byte)BootAdr.BOOT)
                         {
                             rxIndx = 1;
                         }
