@@ -783,9 +783,9 @@ namespace PelveTor
             char[] lineChar = new char[0x10000];
             string[] file = File.ReadAllLines(fwFilePath);
             int loopProgressVal = file.Count<string>() / 100;
-            char[] extLinearAddress = new char[4];
-            char[] dataCountChar = new char[2];
+            char[] addressChar = new char[4];
             char[] controlTypeChar = new char[2];
+            char[] dataCountChar = new char[2];
             UInt32 truncatedAddress = 0;
             UInt32 controlType = 0;
             UInt32 dataCount = 0;
@@ -799,19 +799,17 @@ namespace PelveTor
 
             foreach (string line in file)
             {
-                // Record layout is ':' LL AAAA TT data CC. Characters 1–2 (byte count) go to
-                // controlTypeChar and feed dataCount. Characters 7–8 (record type) feed
-                // controlType.
-                line.CopyTo(1, controlTypeChar, 0, 2);
-                line.CopyTo(3, extLinearAddress, 0, 4);
-                line.CopyTo(7, dataCountChar, 0, 2);
+                // Record layout is ':' LL AAAA TT data CC: byte count, address, record type.
+                line.CopyTo(1, dataCountChar, 0, 2);
+                line.CopyTo(3, addressChar, 0, 4);
+                line.CopyTo(7, controlTypeChar, 0, 2);
 
-                dataCount = CharHexToInt(controlTypeChar, 0, 2);
-                controlType = CharHexToInt(dataCountChar, 0, 2);
+                dataCount = CharHexToInt(dataCountChar, 0, 2);
+                controlType = CharHexToInt(controlTypeChar, 0, 2);
                 // Keeps the upper 16 bits set by the last type 04 record and replaces the lower 16
                 // with this record's address.
                 truncatedAddress &= 0xFFFF0000;
-                truncatedAddress |= CharHexToInt(extLinearAddress, 0, 4);
+                truncatedAddress |= CharHexToInt(addressChar, 0, 4);
 
                 // A type 04 record sets the upper address bits and forces the next data record to
                 // re-check continuity.
@@ -854,7 +852,7 @@ namespace PelveTor
                 bool endOfLine = false;
                 int indx = 0;
                 int messageIndx = 2;
-                int asciiToByteIter = 0;
+                int dataByte = 0;
 
                 msgToSend[0] = 0x01;
                 msgToSend[1] = 0x03;
@@ -872,17 +870,16 @@ namespace PelveTor
                             continue;
                         }
 
-                        // asciiToByteIter here holds a decoded byte, not an iteration count.
-                        asciiToByteIter = (byte)CharHexToInt(lineChar, indx, 2);
+                        dataByte = (byte)CharHexToInt(lineChar, indx, 2);
 
                         // Add additional escape for certain bytes
-                        if ((asciiToByteIter == 0x01) || (asciiToByteIter == 0x10) || (asciiToByteIter == 0x04))
+                        if ((dataByte == 0x01) || (dataByte == 0x10) || (dataByte == 0x04))
                         {
                             msgToSend[messageIndx] = 0x10;
                             messageIndx++;
                         }
 
-                        msgToSend[messageIndx] = (byte)asciiToByteIter;
+                        msgToSend[messageIndx] = (byte)dataByte;
 
                         // Only data characters are summed: index 9 up to 9 + 2·LL. For example, LL
                         // = 0x10 sums the bytes at characters 9 to 39.
@@ -2064,7 +2061,7 @@ namespace PelveTor
             port.WriteTimeout = 50;
 
             boot_info = new UInt32();
-            Byte[] msgToSend2 = new Byte[16];
+            Byte[] msgReceived = new Byte[16];
             Byte[] msgToSend = new Byte[10];
             int rxLength = 0;
 
@@ -2171,7 +2168,7 @@ namespace PelveTor
                 serialExpResponse[3] = msgToSend[3];
                 msgLength = FrameMessage(msgToSend, msgLength);
 
-                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgToSend2, out rxLength, true, 2, 100);
+                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgReceived, out rxLength, true, 2, 100);
 
                 // Determine if response was received
                 if (result == 1) return "Error: No response from device, check connection and try again.\r";
@@ -2179,7 +2176,7 @@ namespace PelveTor
                 else
                 {
                     string boot_string = "";
-                    boot_info = ((UInt32)msgToSend2[7] << 24) + ((UInt32)msgToSend2[6] << 16) + ((UInt32)msgToSend2[5] << 8) + msgToSend2[4];
+                    boot_info = ((UInt32)msgReceived[7] << 24) + ((UInt32)msgReceived[6] << 16) + ((UInt32)msgReceived[5] << 8) + msgReceived[4];
                     string str = "";
                     switch (boot_info_indx)
                     {
@@ -2474,7 +2471,7 @@ namespace PelveTor
             port.ReadTimeout = 50;
             port.WriteTimeout = 50;
 
-            Byte[] msgToSend2 = new Byte[16];
+            Byte[] msgReceived = new Byte[16];
             Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
@@ -2525,7 +2522,7 @@ namespace PelveTor
                 serialExpResponse[3] = msgToSend[3];
                 msgLength = FrameMessage(msgToSend, msgLength);
 
-                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgToSend2, out rxLength, true, 2, 5);
+                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgReceived, out rxLength, true, 2, 5);
 
                 // Determine if response was received
                 if (result == 1) return "Error: No response from device, check connection and try again.\r";
@@ -2547,7 +2544,7 @@ namespace PelveTor
             port.ReadTimeout = 200;
             port.WriteTimeout = 50;
 
-            Byte[] msgToSend2 = new Byte[16];
+            Byte[] msgReceived = new Byte[16];
             Byte[] msgToSend = new Byte[32];
             int rxLength = 0;
 
@@ -2610,7 +2607,7 @@ namespace PelveTor
                 serialExpResponse[3] = msgToSend[3];
                 msgLength = FrameMessage(msgToSend, msgLength);
 
-                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgToSend2, out rxLength, true, 2, 20);
+                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgReceived, out rxLength, true, 2, 20);
 
                 // Determine if response was received
                 if (result == 1) return "Error: No response from device.\r";
@@ -2632,7 +2629,7 @@ namespace PelveTor
             port.WriteTimeout = 50;
 
             data = 0;
-            Byte[] msgToSend2 = new Byte[16];
+            Byte[] msgReceived = new Byte[16];
             Byte[] msgToSend = new Byte[16];
             int rxLength = 0;
 
@@ -2685,19 +2682,19 @@ namespace PelveTor
                 serialExpResponse[3] = msgToSend[3];
                 msgLength = FrameMessage(msgToSend, msgLength);
 
-                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgToSend2, out rxLength, true, 2, 30);
+                int result = SerialTranscieveNsee(port, msgToSend, msgLength, msgReceived, out rxLength, true, 2, 30);
 
                 // Determine if response was received
                 if (result == 1) return "Error: No response from device.\r";
                 else if (result == 2) return "Error: Unable to transmit on " + port.PortName + ", check your settings.\r";
                 else
                 {
-                    data = data | msgToSend2[7];
-                    data = data | (UInt32)(msgToSend2[8] << 8);
+                    data = data | msgReceived[7];
+                    data = data | (UInt32)(msgReceived[8] << 8);
                     if (dataSize32)
                     {
-                        data = data | (UInt32)(msgToSend2[9] << 16);
-                        data = data | (UInt32)(msgToSend2[10] << 24);
+                        data = data | (UInt32)(msgReceived[9] << 16);
+                        data = data | (UInt32)(msgReceived[10] << 24);
                     }
                     string read_string = "Flash[" + address + "]: " + data + "\r";
                     return read_string;
