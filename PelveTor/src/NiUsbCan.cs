@@ -86,7 +86,7 @@ namespace PelveTor
             // hence the i-1 indexing.
             for (int i = 1; i <= numDevices; i++)
             {
-                stat = NicanDll.ncGetHardwareInfo((uint)i, (uint)1, 0x80020005, 4, ref hwInfoCanDeviceType);
+                stat = NicanDll.ncGetHardwareInfo((uint)i, 1, 0x80020005, 4, ref hwInfoCanDeviceType);
                 switch (hwInfoCanDeviceType)
                 {
                     case 0:
@@ -133,7 +133,7 @@ namespace PelveTor
 			uint[] numPorts = new uint[4];
             for (int i = 1; i <= numDevices; i++)
             {
-                stat = NicanDll.ncGetHardwareInfo((uint)i, (uint)1, 0x80020006, 4, ref hwInfoNumPorts);
+                stat = NicanDll.ncGetHardwareInfo((uint)i, 1, 0x80020006, 4, ref hwInfoNumPorts);
                 numPorts[i-1]=hwInfoNumPorts;
             }
 			return numPorts;
